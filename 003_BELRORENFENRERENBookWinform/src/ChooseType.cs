@@ -15,7 +15,10 @@ namespace BELROREN.FENREREN.Book.Winform
 
         private void btnSure_Click(object sender, EventArgs e)
         {
-           
+            var settings = GlobalData.Settings;
+            settings.InstallType = radPad.Checked ? "Pad" : "PC";
+            GlobalData.SaveSetting(settings);
+            Close();
         }
     }
 }

@@ -4,7 +4,6 @@ using BELROREN.FENREREN.Book.Winform.Cef;
 using BELROREN.FENREREN.Book.Winform.CCSDK;
 using BELROREN.FENREREN.Book.Winform.Utils;
 using Microsoft.VisualBasic;
-using SimpleUpdater;
 using System;
 using System.Drawing;
 using System.Runtime.InteropServices;
