@@ -51,6 +51,28 @@ namespace BELROREN.FENREREN.Pad.Edge {
         /// Retryable tells the caller whether a new attempt makes sense.
         /// </summary>
         private sealed class AiFailure : Exception { public AiFailure(string code, string message, bool retryable) : base(message) { Code = code; Retryable = retryable; } public string Code { get; private set; } public bool Retryable { get; private set; } }
+        /// <summary>
+        /// Runs one stream under a new epoch, repeating attempts: a retryable failure is published
+        /// as "retrying" and tried again after the delay; a final one as "failed", and the call is
+        /// ignored from then on. Cancellation (Stop) ends it quietly, and nothing escapes it.
+        /// </summary>
+        private async void Run(JObject call, JObject context, CancellationToken token) {
+            string streamEpoch, sid = (string)call["callSessionId"]; lock (gate) { streamEpoch = epoch = Guid.NewGuid().ToString("N"); }
+            try {
+                while (true) {
+                    AiFailure failure;
+                    try { await RunAttempt(call, context, streamEpoch, token).ConfigureAwait(false); failure = new AiFailure("AI_STREAM_CLOSED", "识别连接已结束", true); }
+                    catch (AiFailure ex) { failure = ex; }
+                    catch (Exception ex) when (!token.IsCancellationRequested && !recordings.IsCallEnded(sid) && recordings.ContextIsCurrent(context)) { failure = new AiFailure(ex is OperationCanceledException ? "AI_TIMEOUT" : "AI_NETWORK_ERROR", ex.Message, true); }
+                    if (token.IsCancellationRequested) return;
+                    LogHelper.Log("AI session=" + sid + " epoch=" + streamEpoch + " failure code=" + failure.Code + " retryable=" + failure.Retryable + " message=" + failure.Message);
+                    if (!failure.Retryable) { lock (gate) { Status(call, context, streamEpoch, "callAi.changed", "failed", failure.Message, failure.Code, false); ignored.Add(sid); if (epoch == streamEpoch) { current = null; streamContext = null; epoch = null; } } return; }
+                    Status(call, context, streamEpoch, "callAi.changed", "retrying", failure.Message, failure.Code, true);
+                    await delay(TimeSpan.FromSeconds(3), token).ConfigureAwait(false);
+                }
+            }
+            catch (Exception ex) { if (!token.IsCancellationRequested) LogHelper.Log("AI session=" + sid + " epoch=" + streamEpoch + " ended: " + ex.Message); }
+        }
         private async Task RunAttempt(JObject call, JObject context, string streamEpoch, CancellationToken token) {
             using (var attempt = CancellationTokenSource.CreateLinkedTokenSource(token)) using (var queue = new BlockingCollection<byte[]>(250)) using (var socket = socketFactory()) {
                 // A capture whose stop failed may still be calling into the old callback, so every
@@ -210,6 +232,6 @@ namespace BELROREN.FENREREN.Pad.Edge {
         /// restart streaming on it. The end status is published before cancelling, using the epoch
         /// of the stream being stopped.
         /// </summary>
-        public void Stop() { lock (gate) { if (current != null) { ignored.Add((string)current["callSessionId"]); bool ended = recordings.IsCallEnded((string)current["callSessionId"]); Status(current, streamContext, epoch, "callAi.ended", ended ? "ended" : "stopped", ended ? "通话已结束" : "辅助已停止", ended ? "CALL_ENDED" : "AI_STOPPED", false); } if (cancellation != null) cancellation.Cancel(); } }
+        public void Stop() { lock (gate) { if (current != null) { ignored.Add((string)current["callSessionId"]); bool ended = recordings.IsCallEnded((string)current["callSessionId"]); Status(current, streamContext, epoch, "callAi.ended", ended ? "ended" : "stopped", ended ? "通话已结束" : "辅助已停止", ended ? "CALL_ENDED" : "AI_STOPPED", false); } if (cancellation != null) cancellation.Cancel(); current = null; streamContext = null; epoch = null; cancellation = null; } }
     }
 }

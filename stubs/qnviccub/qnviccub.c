@@ -7,6 +7,7 @@
  *   QNV_CHANNELS the number of channels (2 when unset).
  * Built into libqnviccub.so, which Mono loads for DllImport("qnviccub.dll").
  */
+#include <errno.h>
 #include <pthread.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -75,12 +76,21 @@ static void *read_events(void *path_arg)
     int fifo = stat(path, &info) == 0 && S_ISFIFO(info.st_mode);
     do {
         FILE *file = fopen(path, "r");
+        if (!file && errno == EINTR)
+            continue;
         if (!file) {
             perror(path);
             return NULL;
         }
         char line[1024];
-        while (fgets(line, sizeof line, file)) {
+        for (;;) {
+            if (!fgets(line, sizeof line, file)) {
+                if (ferror(file) && errno == EINTR) { /* Mono's signals interrupt the read */
+                    clearerr(file);
+                    continue;
+                }
+                break;
+            }
             int channel, type, result = 0, used = 0;
             long ms;
             line[strcspn(line, "\r\n")] = 0;
