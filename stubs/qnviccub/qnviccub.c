@@ -49,12 +49,18 @@ static void sleep_ms(long ms)
     nanosleep(&span, NULL);
 }
 
+struct event {
+    int channel, type, result;
+    char text[600];
+};
+
 /* Waits up to five seconds for the device to be open with a callback on that channel. */
-static void dispatch(int channel, int type, int result, const char *text)
+static void *dispatch(void *arg)
 {
+    struct event *ev = arg;
+    int channel = ev->channel, type = ev->type, result = ev->result;
     char data[600];
-    memset(data, 0, sizeof data);
-    strncpy(data, text, sizeof data - 1);
+    memcpy(data, ev->text, sizeof data);
     for (int waited = 0; waited < 5000; waited += 50) {
         pthread_mutex_lock(&lock);
         event_callback callback = opened && channel >= 0 && channel < MAX_CHANNELS ? events[channel] : NULL;
@@ -62,11 +68,12 @@ static void dispatch(int channel, int type, int result, const char *text)
         pthread_mutex_unlock(&lock);
         if (callback) {
             callback((short)channel, user, type, 0, result, (int)strlen(data), data, NULL);
-            return;
+            return NULL;
         }
         sleep_ms(50);
     }
     fprintf(stderr, "qnviccub stand-in: no callback on channel %d, event %d dropped\n", channel, type);
+    return NULL;
 }
 
 static void *read_events(void *path_arg)
@@ -101,7 +108,13 @@ static void *read_events(void *path_arg)
                 int more = 0;
                 if (sscanf(rest, "%d %n", &result, &more) >= 1)
                     rest += more;
-                dispatch(channel, type, result, rest);
+                /* Each event is delivered from a short-lived thread, so the reader thread never
+                   becomes the runtime's and does not hold the process open at exit. */
+                struct event ev = { channel, type, result, { 0 } };
+                strncpy(ev.text, rest, sizeof ev.text - 1);
+                pthread_t thread;
+                if (pthread_create(&thread, NULL, dispatch, &ev) == 0)
+                    pthread_join(thread, NULL);
             }
         }
         fclose(file);
