@@ -58,6 +58,8 @@ namespace BELROREN.FENREREN.Book.Winform
 
             int height = Screen.PrimaryScreen.WorkingArea.Bottom - this.Height;
 
+            this.StartPosition = FormStartPosition.Manual;
+
             this.Location = new System.Drawing.Point(width, height);
 
             // The flags are distinct bits, so adding them is the same as OR-ing them. The window

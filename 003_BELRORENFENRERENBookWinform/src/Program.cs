@@ -29,7 +29,7 @@ namespace BELROREN.FENREREN.Book.Winform
 
             if (GlobalData.Settings.InstallType == "Pad")
             {
-                mainForm.Shown += (sender, e) => mainForm.FullScreen();
+                mainForm.Shown += (sender, e) => mainForm.BeginInvoke(new Action(mainForm.FullScreen));
             }
 
             return mainForm;
