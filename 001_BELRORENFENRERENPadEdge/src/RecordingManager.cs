@@ -58,15 +58,15 @@ namespace BELROREN.FENREREN.Pad.Edge {
             lock (gate) {
                 JObject call; channelCalls.TryGetValue(channel, out call);
                 switch (type) {
-                    case 1: if (call == null) StartCall(channel, "unknown", null); break;
-                    case 3: case 4: call = call ?? StartCall(channel, "inbound", null); call["direction"] = "inbound"; if (type == 4) call["phone"] = text; break;
-                    case 20: case 106: call = call ?? StartCall(channel, "outbound", null); call["direction"] = "outbound"; call["phone"] = text; break;
+                    case 1: if (call == null) StartCall(channel, "unknown"); break;
+                    case 3: case 4: call = call ?? StartCall(channel, "inbound"); call["direction"] = "inbound"; if (type == 4) call["phone"] = text; break;
+                    case 20: case 106: call = call ?? StartCall(channel, "outbound"); call["direction"] = "outbound"; call["phone"] = text; break;
                     case 2: case 5: case 17: if (call != null) { channelCalls.Remove(channel); activeCalls.Remove(call); endedCalls.Add((string)call["callSessionId"]); } break;
                 }
             }
         }
-        private JObject StartCall(short channel, string direction, string phone) {
-            var call = new JObject { ["callSessionId"] = Guid.NewGuid().ToString("N"), ["channel"] = channel + 1, ["direction"] = direction, ["phone"] = phone, ["nativeOwned"] = true, ["deviceId"] = login?["deviceId"], ["storeId"] = login?["storeId"], ["apiBaseUrl"] = login?["baseUrl"] };
+        private JObject StartCall(short channel, string direction) {
+            var call = new JObject { ["callSessionId"] = Guid.NewGuid().ToString("N"), ["channel"] = channel + 1, ["direction"] = direction, ["phone"] = null, ["nativeOwned"] = true, ["deviceId"] = login?["deviceId"], ["storeId"] = login?["storeId"], ["apiBaseUrl"] = login?["baseUrl"] };
             channelCalls[channel] = call; activeCalls.Add(call); calls[(string)call["callSessionId"]] = call;
             return call;
         }
