@@ -23,8 +23,8 @@ namespace BELROREN.FENREREN.Book.Winform.Utils
 
             using (var form = new Form { Text = caption, FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false, StartPosition = FormStartPosition.CenterScreen, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(12) })
             {
-                var panel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Dock = DockStyle.Fill };
-                var buttonPanel = new FlowLayoutPanel { AutoSize = true };
+                var panel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Dock = DockStyle.Fill, WrapContents = false };
+                var buttonPanel = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
                 panel.Controls.Add(new Label { Text = text, AutoSize = true, Margin = new Padding(3, 3, 3, 12) });
                 for (int i = 0; i < results.Length; i++)
                 {
