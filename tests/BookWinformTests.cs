@@ -37,6 +37,9 @@ namespace Tests
             for (DateTime end = DateTime.Now.AddMilliseconds(milliseconds); DateTime.Now < end; Thread.Sleep(10)) Application.DoEvents();
         }
 
+        /// <summary>Where the last answered dialog showed its label and buttons, and its client area.</summary>
+        static (Rectangle Client, Rectangle[] Label, Rectangle[] Buttons) answered;
+
         /// <summary>Answers the next modal dialog: types into its text box, then clicks the button with that text.</summary>
         static void Answer(string button, string typed = null)
         {
@@ -46,6 +49,8 @@ namespace Tests
                 Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal && All(form).OfType<Button>().Any(b => b.Text == button));
                 if (dialog == null) return;
                 timer.Dispose();
+                Rectangle[] Bounds<T>() where T : Control => All(dialog).OfType<T>().Select(c => dialog.RectangleToClient(c.RectangleToScreen(c.ClientRectangle))).ToArray();
+                answered = (dialog.ClientRectangle, Bounds<Label>(), Bounds<Button>());
                 if (typed != null) All(dialog).OfType<TextBox>().Single().Text = typed;
                 Click(dialog, button);
             };
@@ -194,6 +199,9 @@ namespace Tests
             MainForm form = Start();
             Answer("最小化到托盘");
             form.Close();
+            // The text, then below it both buttons side by side, all whole.
+            Assert.All(answered.Label.Concat(answered.Buttons), bounds => Assert.True(answered.Client.Contains(bounds), bounds + " outside " + answered.Client));
+            Assert.All(answered.Buttons, bounds => Assert.True(bounds.Top == answered.Buttons[0].Top && bounds.Top >= answered.Label.Single().Bottom));
             Assert.False(form.Visible);
             Assert.False(form.IsDisposed);
 
