@@ -1,12 +1,11 @@
 // Stand-in for the embedded Chromium browser (CefSharp, CefSharp.WinForms). Chromium cannot be
 // embedded under Mono, so this holds only what the project calls: the browser is a control that
-// shows, as text, its address, zoom, and every script and request it was given; objects bound for
+// shows, as text, its address, zoom, and every script it was given; objects bound for
 // the page are kept under their names so a caller playing the page can reach them.
 using CefSharp.WinForms;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Net;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -149,15 +148,6 @@ namespace CefSharp.WinForms
         public void Reload() => Show("reload");
 
         public void ShowDevTools() => Show("devtools");
-
-        /// <summary>What the page would do on a download link: asks the handler where to save, then saves.</summary>
-        public void Download(string url, string suggestedFileName)
-        {
-            string path = DownloadHandler?.OnBeforeDownload(this, url, suggestedFileName);
-            if (path == null) return;
-            using (var client = new WebClient()) client.DownloadFile(url, path);
-            Show("downloaded: " + path);
-        }
 
         public override string Text
         {
