@@ -59,14 +59,17 @@ namespace Tests
         public readonly ManualResetEventSlim SendOpen = new ManualResetEventSlim(true);
         WebSocketState state = WebSocketState.Open;
 
-        public void Push(string json) => incoming.Add(Tuple.Create(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, (WebSocketCloseStatus?)null));
-        public void PushClose(WebSocketCloseStatus status) => incoming.Add(Tuple.Create(new byte[0], WebSocketMessageType.Close, (WebSocketCloseStatus?)status));
+        public void Push(string json) => Arrive(Tuple.Create(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, (WebSocketCloseStatus?)null));
+        public void PushClose(WebSocketCloseStatus status) => Arrive(Tuple.Create(new byte[0], WebSocketMessageType.Close, (WebSocketCloseStatus?)status));
+
+        /// <summary>A message that arrives after Abort is lost, as on a real socket.</summary>
+        void Arrive(Tuple<byte[], WebSocketMessageType, WebSocketCloseStatus?> message) { lock (incoming) if (!incoming.IsAddingCompleted) incoming.Add(message); }
 
         public override WebSocketCloseStatus? CloseStatus => null;
         public override string CloseStatusDescription => null;
         public override WebSocketState State => state;
         public override string SubProtocol => null;
-        public override void Abort() { state = WebSocketState.Aborted; incoming.CompleteAdding(); }
+        public override void Abort() { state = WebSocketState.Aborted; lock (incoming) incoming.CompleteAdding(); }
         public override Task CloseAsync(WebSocketCloseStatus status, string description, CancellationToken token) => Task.CompletedTask;
         public override Task CloseOutputAsync(WebSocketCloseStatus status, string description, CancellationToken token) => Task.CompletedTask;
         public override void Dispose() { }
