@@ -102,7 +102,7 @@ namespace Tests
             Assert.Equal(GlobalData.Settings.DomainAddress, browser.Address);
             Assert.Equal("1", CefSharp.Cef.GetGlobalCookieManager().Cookies[GlobalData.Settings.DomainAddress].Single(cookie => cookie.Name == "isCsEnter").Value);
             Assert.NotEqual(0, GlobalData.Settings.ZoomRate);
-            Assert.Equal(GlobalData.Settings.ZoomRate, browser.ZoomLevel);
+            Assert.Equal(GlobalData.Settings.ZoomRate, Math.Pow(1.2, browser.ZoomLevel), 6);
             Assert.Equal(GlobalData.Settings.ZoomRate, (double)JObject.Parse(File.ReadAllText(Path.Combine(Folder, "CWSettings.json")))["ZoomRate"]);
             Assert.True(RegistryHelper.IsExistApplicationKey());
         }

@@ -131,8 +131,8 @@ namespace BELROREN.FENREREN.Pad.Edge {
                                 (bool?)((envelope["data"] as JObject)?["retryable"]) ?? (bool?)envelope["retryable"] ?? !new[] { "AI_DISABLED", "AI_CALL_ENDED", "AI_CALL_STATE_INVALID", "1", "unauthorized", "forbidden" }.Contains((string)(envelope["err_code"] ?? envelope["error_code"]))
                             );
                         // Some replies carry the ticket in "data" and others at the top level, so
-                        // the whole envelope is used when "data" is missing.
-                        data = (JObject)(envelope["data"] ?? envelope);
+                        // the whole envelope is used when "data" is missing or null.
+                        data = envelope["data"] as JObject ?? envelope;
                     }
                     attempt.Token.ThrowIfCancellationRequested(); recordings.AiCallSnapshot((string)call["callSessionId"], context);
                     var baseUrl = new Uri(RecordingManager.NormalizeSocketUrl((string)context["baseUrl"], (string)context["socketUrl"]));

@@ -76,9 +76,9 @@ namespace BELROREN.FENREREN.Book.Winform
                     // the main window.
                     _cstDetailForm.bookOnDelegate(url);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    Logger.WriteRunningLog("打开预订页面出现问题:" + ex.Message);
                 }
             }
 

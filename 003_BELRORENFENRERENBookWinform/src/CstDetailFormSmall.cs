@@ -110,9 +110,9 @@ namespace BELROREN.FENREREN.Book.Winform
                     // goes away after the booking page is shown.
                     _cstDetailForm.Close();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    Logger.WriteRunningLog("打开预订页面出现问题:" + ex.Message);
                 }
             }
 

@@ -459,7 +459,8 @@ namespace BELROREN.FENREREN.Book.Winform
 
             // Runs on every frame load, so the zoom is applied again after each navigation. A
             // ZoomRate of 0 means unset. The first load measures DPI and saves it, and later runs
-            // reuse the stored value.
+            // reuse the stored value. ZoomRate is a scale factor; the browser's zoom level is its
+            // logarithm to base 1.2, so 1 means no zoom.
             wb.FrameLoadEnd += (sender, e) =>
             {
                 var currentBrowser = (ChromiumWebBrowser)sender;
@@ -471,7 +472,7 @@ namespace BELROREN.FENREREN.Book.Winform
                     GlobalData.SaveSetting(GlobalData.Settings);
                 }
 
-                currentBrowser.SetZoomLevel(GlobalData.Settings.ZoomRate);
+                currentBrowser.SetZoomLevel(Math.Log(GlobalData.Settings.ZoomRate, 1.2));
             };
 
             //初始化设置cookie
@@ -701,6 +702,7 @@ namespace BELROREN.FENREREN.Book.Winform
             // returns 1; for example, 168 returns 1.
             Graphics graphics = this.CreateGraphics();
             i = (int)graphics.DpiX;
+            graphics.Dispose();
             if (i == 96)
             {   //原分辨率100%
                 return 1;

@@ -21,6 +21,7 @@ namespace BELROREN.FENREREN.Book.Setup.Ext.Utils
             proc.StartInfo.CreateNoWindow = false;
             proc.Start();
             proc.WaitForExit();
+            proc.Dispose();
         }
     }
 }
