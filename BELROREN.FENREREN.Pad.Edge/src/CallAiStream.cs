@@ -24,13 +24,13 @@ namespace BELROREN.FENREREN.Pad.Edge {
         private delegate int RecordBuffer(short channel, uint user, IntPtr data, int size);
         [DllImport("qnviccub.dll", EntryPoint = "QNV_RecordBuf", CallingConvention = CallingConvention.StdCall)] private static extern int RecordBuf(short channel, uint kind, int user, int extra, IntPtr pointer);
         private readonly RecordingManager recordings; private readonly Action<JObject> changed; private readonly object gate = new object();
-        private readonly Func<ClientWebSocket, Uri, CancellationToken, Task> connect; private readonly Func<System.Net.WebSockets.WebSocket> socketFactory; private readonly Func<short, int, Action<short, uint, byte[]>, Action> capture; private readonly Func<TimeSpan, CancellationToken, Task> delay; private readonly Func<DateTime> now; private readonly HashSet<string> ignored = new HashSet<string>(); private readonly Timer timer;
+        private readonly Func<ClientWebSocket, Uri, CancellationToken, Task> connect; private readonly Func<WebSocket> socketFactory; private readonly Func<short, int, Action<short, uint, byte[]>, Action> capture; private readonly Func<TimeSpan, CancellationToken, Task> delay; private readonly Func<DateTime> now; private readonly HashSet<string> ignored = new HashSet<string>(); private readonly Timer timer;
         private CancellationTokenSource cancellation; private bool enabled; private JObject current, streamContext; private string epoch; private int captureGeneration; private bool captureBlocked; private RecordBuffer retainedCallback;
         /// <summary>
         /// Unset hooks fall back to the real socket, SDK capture, Task.Delay and UTC clock. The
         /// timer first fires after 3 seconds and then every 3 seconds.
         /// </summary>
-        public CallAiStream(RecordingManager recordings, Action<JObject> changed, Func<ClientWebSocket, Uri, CancellationToken, Task> connect = null, Func<System.Net.WebSockets.WebSocket> socketFactory = null, Func<short, int, Action<short, uint, byte[]>, Action> capture = null, Func<TimeSpan, CancellationToken, Task> delay = null, Func<DateTime> now = null) { this.recordings = recordings; this.changed = changed; this.connect = connect ?? ((socket, uri, token) => socket.ConnectAsync(uri, token)); this.socketFactory = socketFactory ?? (() => new ClientWebSocket()); this.capture = capture ?? StartCapture; this.delay = delay ?? Task.Delay; this.now = now ?? (() => DateTime.UtcNow); timer = new Timer(_ => Refresh(), null, 3000, 3000); }
+        public CallAiStream(RecordingManager recordings, Action<JObject> changed, Func<ClientWebSocket, Uri, CancellationToken, Task> connect = null, Func<WebSocket> socketFactory = null, Func<short, int, Action<short, uint, byte[]>, Action> capture = null, Func<TimeSpan, CancellationToken, Task> delay = null, Func<DateTime> now = null) { this.recordings = recordings; this.changed = changed; this.connect = connect ?? ((socket, uri, token) => socket.ConnectAsync(uri, token)); this.socketFactory = socketFactory ?? (() => new ClientWebSocket()); this.capture = capture ?? StartCapture; this.delay = delay ?? Task.Delay; this.now = now ?? (() => DateTime.UtcNow); timer = new Timer(_ => Refresh(), null, 3000, 3000); }
         /// <summary>
         /// Turning streaming on or off clears the ignore list, so calls stopped earlier become
         /// eligible again.
@@ -137,14 +137,14 @@ namespace BELROREN.FENREREN.Pad.Edge {
                     attempt.Token.ThrowIfCancellationRequested(); recordings.AiCallSnapshot((string)call["callSessionId"], context);
                     var baseUrl = new Uri(RecordingManager.NormalizeSocketUrl((string)context["baseUrl"], (string)context["socketUrl"]));
                     phase = "connecting"; LogHelper.Log("AI session=" + call["callSessionId"] + " epoch=" + streamEpoch + " phase=connecting protocol=pad.call-ai socket_url=" + baseUrl);
-                    var client1 = socket as ClientWebSocket;
+                    var clientSocket = socket as ClientWebSocket;
                     // Only a ClientWebSocket is connected here. Any other socket from the factory
                     // must arrive already connected.
-                    if (client1 != null) await connect(client1, baseUrl, attempt.Token).ConfigureAwait(false);
+                    if (clientSocket != null) await connect(clientSocket, baseUrl, attempt.Token).ConfigureAwait(false);
 
                     attempt.Token.ThrowIfCancellationRequested(); recordings.AiCallSnapshot((string)call["callSessionId"], context);
                     var startBytes = Encoding.UTF8.GetBytes(new JObject { ["type"] = "pad.call-ai.start", ["ticket"] = data["ticket"] }.ToString(Formatting.None));
-                    await socket.SendAsync(new ArraySegment<byte>(startBytes), System.Net.WebSockets.WebSocketMessageType.Text, true, attempt.Token).ConfigureAwait(false);
+                    await socket.SendAsync(new ArraySegment<byte>(startBytes), WebSocketMessageType.Text, true, attempt.Token).ConfigureAwait(false);
 
                     Task receiver = Receive(socket, call, context, streamEpoch, attempt.Token);
                     Task sender = null;
@@ -157,31 +157,31 @@ namespace BELROREN.FENREREN.Pad.Edge {
                         // that failed.
                         phase = "capture_start"; recordings.AiCallSnapshot((string)call["callSessionId"], context); LogHelper.Log("AI session=" + call["callSessionId"] + " epoch=" + streamEpoch + " phase=capture_start generation=" + generation); stopCapture = capture(channel, generation, enqueue); phase = "streaming";
                         sender = Task.Run(async () => {
-                            uint seq2 = 0; DateTime lastLog2 = now(); var pcmBuffer2 = new List<byte>();
+                            uint seq = 0; DateTime lastLog = now(); var pcmBuffer = new List<byte>();
                             while (true) {
                                 attempt.Token.ThrowIfCancellationRequested();
                                 if (queue.IsAddingCompleted) throw new AiFailure("CAPTURE_BACKPRESSURE", "实时音频积压", true);
-                                byte[] pcm2;
+                                byte[] pcm;
                                 // The wait is one second at a time. Failure follows only when no
                                 // chunk has arrived for 10 seconds. Chunks of all zeros still
                                 // count as audio, so real silence never trips this.
-                                if (!queue.TryTake(out pcm2, 1000, attempt.Token)) { if ((now() - lastAudio).TotalSeconds >= 10) throw new AiFailure("CAPTURE_NO_DATA", "SDK连续10秒未返回音频数据（有别于正常静音）", true); continue; }
-                                lastAudio = now(); receivedBytes += pcm2.Length; if (pcm2.Any(x => x != 0)) nonSilentBytes += pcm2.Length; pcmBuffer2.AddRange(pcm2);
+                                if (!queue.TryTake(out pcm, 1000, attempt.Token)) { if ((now() - lastAudio).TotalSeconds >= 10) throw new AiFailure("CAPTURE_NO_DATA", "SDK连续10秒未返回音频数据（有别于正常静音）", true); continue; }
+                                lastAudio = now(); receivedBytes += pcm.Length; if (pcm.Any(x => x != 0)) nonSilentBytes += pcm.Length; pcmBuffer.AddRange(pcm);
                                 // Audio is sent in fixed 1600-byte blocks, which is 800 16-bit
                                 // samples. A remainder under 1600 bytes waits for the next chunk.
                                 // For example, 3200 bytes produce two frames and leave nothing
                                 // behind.
-                                while (pcmBuffer2.Count >= 1600) {
+                                while (pcmBuffer.Count >= 1600) {
                                     // A frame is one type byte with the value 1, then the 4-byte
                                     // sequence number in the machine's byte order, then 1600 PCM
                                     // bytes, for 1605 bytes in total.
-                                    var buffer2 = new byte[1605]; buffer2[0] = 1; Buffer.BlockCopy(BitConverter.GetBytes(seq2++), 0, buffer2, 1, 4); pcmBuffer2.CopyTo(0, buffer2, 5, 1600); pcmBuffer2.RemoveRange(0, 1600);
+                                    var frame = new byte[1605]; frame[0] = 1; Buffer.BlockCopy(BitConverter.GetBytes(seq++), 0, frame, 1, 4); pcmBuffer.CopyTo(0, frame, 5, 1600); pcmBuffer.RemoveRange(0, 1600);
                                     // A single frame may take at most 15 seconds to send, so a
                                     // stalled socket ends the attempt.
-                                    using (var chunk = CancellationTokenSource.CreateLinkedTokenSource(attempt.Token)) { chunk.CancelAfter(TimeSpan.FromSeconds(15)); await socket.SendAsync(new ArraySegment<byte>(buffer2), WebSocketMessageType.Binary, true, chunk.Token).ConfigureAwait(false); }
+                                    using (var chunk = CancellationTokenSource.CreateLinkedTokenSource(attempt.Token)) { chunk.CancelAfter(TimeSpan.FromSeconds(15)); await socket.SendAsync(new ArraySegment<byte>(frame), WebSocketMessageType.Binary, true, chunk.Token).ConfigureAwait(false); }
                                     sentBytes += 1600;
                                 }
-                                if ((now() - lastLog2).TotalSeconds >= 30) { lastLog2 = now(); LogHelper.Log("AI session=" + call["callSessionId"] + " epoch=" + streamEpoch + " phase=streaming received_bytes=" + receivedBytes + " sent_bytes=" + sentBytes + " nonsilent_bytes=" + nonSilentBytes); }
+                                if ((now() - lastLog).TotalSeconds >= 30) { lastLog = now(); LogHelper.Log("AI session=" + call["callSessionId"] + " epoch=" + streamEpoch + " phase=streaming received_bytes=" + receivedBytes + " sent_bytes=" + sentBytes + " nonsilent_bytes=" + nonSilentBytes); }
                             }
                         }, attempt.Token);
                         Task done = await Task.WhenAny(sender, receiver).ConfigureAwait(false);
@@ -200,14 +200,14 @@ namespace BELROREN.FENREREN.Pad.Edge {
                 finally { attempt.Cancel(); if (stopCapture != null) { try { stopCapture(); } catch (Exception) { captureBlocked = true; throw new AiFailure("CAPTURE_STOP_FAILED", "旧采集未确认停止，请重启程序后再开启辅助", false); } } LogHelper.Log("AI session=" + call["callSessionId"] + " epoch=" + streamEpoch + " phase=" + phase + " received_bytes=" + receivedBytes + " sent_bytes=" + sentBytes + " nonsilent_bytes=" + nonSilentBytes); }
             }
         }
-        private async Task Receive(System.Net.WebSockets.WebSocket socket, JObject call, JObject context, string streamEpoch, CancellationToken token) {
+        private async Task Receive(WebSocket socket, JObject call, JObject context, string streamEpoch, CancellationToken token) {
             var buffer = new byte[65536];
             while (true) {
                 int length = 0; WebSocketReceiveResult result;
                 // Fragments are gathered into one 64 KB buffer. A message that fills it completely
                 // is rejected. A close carrying a policy, protocol or message-type status is
                 // treated as final, and any other close may be retried.
-                do { result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer, length, buffer.Length - length), token).ConfigureAwait(false); if (result.MessageType == System.Net.WebSockets.WebSocketMessageType.Close) { LogHelper.Log("AI session=" + call["callSessionId"] + " phase=remote_close status=" + result.CloseStatus); bool policy = result.CloseStatus == WebSocketCloseStatus.PolicyViolation || result.CloseStatus == WebSocketCloseStatus.ProtocolError || result.CloseStatus == WebSocketCloseStatus.InvalidMessageType; throw new AiFailure("AI_REMOTE_CLOSED", policy ? "识别连接被策略或协议拒绝，请检查权限、配置及客户端版本" : "识别连接关闭：" + result.CloseStatus, !policy); } length += result.Count; if (length == buffer.Length) throw new AiFailure("AI_EVENT_TOO_LARGE", "识别事件过长", false); } while (!result.EndOfMessage);
+                do { result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer, length, buffer.Length - length), token).ConfigureAwait(false); if (result.MessageType == WebSocketMessageType.Close) { LogHelper.Log("AI session=" + call["callSessionId"] + " phase=remote_close status=" + result.CloseStatus); bool policy = result.CloseStatus == WebSocketCloseStatus.PolicyViolation || result.CloseStatus == WebSocketCloseStatus.ProtocolError || result.CloseStatus == WebSocketCloseStatus.InvalidMessageType; throw new AiFailure("AI_REMOTE_CLOSED", policy ? "识别连接被策略或协议拒绝，请检查权限、配置及客户端版本" : "识别连接关闭：" + result.CloseStatus, !policy); } length += result.Count; if (length == buffer.Length) throw new AiFailure("AI_EVENT_TOO_LARGE", "识别事件过长", false); } while (!result.EndOfMessage);
                 // An error event from the server may be retried unless it sets retryable to false.
                 var message = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, length)); token.ThrowIfCancellationRequested(); recordings.EnsureContext(context); if ((string)message["event"] == "error") { string code = (string)message["code"] ?? "AI_UPSTREAM_ERROR", text = (string)message["message"] ?? "识别服务异常"; throw new AiFailure(code, text, (bool?)message["retryable"] ?? true); }
                 if ((string)message["event"] == "asr.ready") Status(call, context, streamEpoch, "callAi.changed", "listening", "持续监测中", null, true);
