@@ -54,13 +54,13 @@ namespace BELROREN.FENREREN.Book.Winform
             // Puts the window flush against the bottom right corner of the primary screen's
             // working area, so it sits above the taskbar. For example, a 1920x1040 working area
             // and an 800x450 window give location (1120, 590).
-            int width = Screen.PrimaryScreen.WorkingArea.Right - this.Width;
+            int left = Screen.PrimaryScreen.WorkingArea.Right - this.Width;
 
-            int height = Screen.PrimaryScreen.WorkingArea.Bottom - this.Height;
+            int top = Screen.PrimaryScreen.WorkingArea.Bottom - this.Height;
 
             this.StartPosition = FormStartPosition.Manual;
 
-            this.Location = new System.Drawing.Point(width, height);
+            this.Location = new System.Drawing.Point(left, top);
 
             // The flags are distinct bits, so adding them is the same as OR-ing them. The window
             // slides upward for one second and is activated, and this happens before the browser

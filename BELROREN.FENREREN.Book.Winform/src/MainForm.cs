@@ -450,7 +450,7 @@ namespace BELROREN.FENREREN.Book.Winform
 
             //JavaScript调用C#的方式注册JS对象
             wb.JavascriptObjectRepository.Settings.LegacyBindingEnabled = true;
-            wb.JavascriptObjectRepository.Register("googleBrower", new global::BELROREN.FENREREN.Book.Winform.Cef.ScriptCallbackManager { Form = this }, isAsync: false, options: BindingOptions.DefaultBinder);
+            wb.JavascriptObjectRepository.Register("googleBrower", new ScriptCallbackManager { Form = this }, isAsync: false, options: BindingOptions.DefaultBinder);
 
 
             wb.KeyboardHandler = new CEFKeyBoardHander();
